@@ -33,9 +33,8 @@ public class UpdaterTests : IDisposable
 
     public void Dispose() => Directory.Delete(root, true);
 
-    private string Write(string path, string text)
+    private static string Write(string path, string text)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
         return path;
     }
@@ -67,8 +66,9 @@ public class UpdaterTests : IDisposable
 
     private bool AppRan()
     {
-        for (var i = 0; i < 50 && !File.Exists(Path.Combine(root, "ran")); i++) Thread.Sleep(100);
-        return File.Exists(Path.Combine(root, "ran"));
+        var marker = Path.Combine(root, "ran");
+        for (var i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(100);
+        return File.Exists(marker);
     }
 
     private string Read(string path) => File.ReadAllText(Path.Combine(appDir, path));
