@@ -156,7 +156,7 @@ class Program
             Log($"[정보] 백업 디렉토리: {backupDir}");
 
             int successCount = 0;
-            var failedFiles = new List<(string fileName, string error)>();
+            var failedFiles = new List<(string fileName, string error, int index)>();
 
             // Each file is handled on its own. A failure is recorded and the loop continues, so a
             // partial update is possible and is handled after the loop.
@@ -175,9 +175,9 @@ class Program
                     // 백업: 기존 파일 백업
                     if (File.Exists(file.TargetPath))
                     {
-                        // Backups are keyed by FileName alone, so two entries with the same
-                        // FileName share one backup slot and the later one wins.
-                        var backupPath = Path.Combine(backupDir, file.FileName);
+                        // Backups are keyed by the entry's place in the manifest as well, so two
+                        // entries with the same FileName keep separate backups.
+                        var backupPath = Path.Combine(backupDir, $"{manifest.Files.IndexOf(file)}_{file.FileName}");
                         Log($"    백업: {backupPath}");
                         File.Copy(file.TargetPath, backupPath, true);
                     }
@@ -203,7 +203,7 @@ class Program
                 {
                     var errorMsg = $"{ex.GetType().Name}: {ex.Message}";
                     Log($"    실패: {errorMsg}");
-                    failedFiles.Add((file.FileName, ex.Message));
+                    failedFiles.Add((file.FileName, ex.Message, manifest.Files.IndexOf(file)));
                 }
             }
 
@@ -213,7 +213,7 @@ class Program
             if (failedFiles.Count > 0)
             {
                 Log($"[경고] {failedFiles.Count}개 파일 업데이트 실패:");
-                foreach (var (fileName, error) in failedFiles)
+                foreach (var (fileName, error, _) in failedFiles)
                 {
                     Log($"  - {fileName}: {error}");
                 }
@@ -221,12 +221,12 @@ class Program
                 // 백업에서 복원 시도
                 Log("");
                 Log("[복구] 백업에서 복원을 시도합니다...");
-                // Restores only files whose copy failed and whose backup exists. Files that never
-                // had a target get no restore.
-                foreach (var (fileName, _) in failedFiles)
+                // Restores only files whose copy failed and whose backup exists, each to its own
+                // TargetPath. Files that never had a target get no restore.
+                foreach (var (fileName, _, index) in failedFiles)
                 {
-                    var backupPath = Path.Combine(backupDir, fileName);
-                    var targetPath = Path.Combine(manifest.AppDirectory, fileName);
+                    var backupPath = Path.Combine(backupDir, $"{index}_{fileName}");
+                    var targetPath = manifest.Files[index].TargetPath;
                     if (File.Exists(backupPath))
                     {
                         try
@@ -496,7 +496,8 @@ exit";
             foreach (var p in processes)
             {
                 Log($"  종료 시도: PID {p.Id}");
-                p.Kill();
+                try { p.Kill(); }
+                catch (Exception ex) { Log($"  강제 종료 실패: {ex.Message}"); }
                 p.Dispose();
             }
             // Gives killed processes time to release their file locks before the copy loop starts.

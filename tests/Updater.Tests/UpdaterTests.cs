@@ -115,18 +115,24 @@ public class UpdaterTests : IDisposable
     [Fact]
     public async Task FailedFileGivesExitTwoAndIsRestoredFromBackup()
     {
-        Write(Path.Combine(tempDir, "a.new"), "new a");
-        Write(Path.Combine(tempDir, "b.new"), "new b");
-        Write(Path.Combine(appDir, "a.txt"), "old a");
-        // The second a.txt entry has no source: it fails, and the backup of the first puts a.txt back.
-        var manifest = Manifest(Entry("a.new", "a.txt", "a.txt"), Entry("missing", "a.txt", "other/a.txt"), Entry("b.new", "b.txt", "b.txt"));
+        Write(Path.Combine(tempDir, "b.new"), "new fr");
+        Write(Path.Combine(appDir, "a.txt"), "root a");
+        Directory.CreateDirectory(Path.Combine(appDir, "de"));
+        Directory.CreateDirectory(Path.Combine(appDir, "fr"));
+        Write(Path.Combine(appDir, "de/a.txt"), "old de");
+        Write(Path.Combine(appDir, "fr/a.txt"), "old fr");
+        var manifest = Manifest(Entry("a.new", "a.txt", "de/a.txt"), Entry("b.new", "a.txt", "fr/a.txt"));
+
+        // The first entry's source is in use, so its copy fails after its target was backed up.
+        using var inUse = File.Open(Write(Path.Combine(tempDir, "a.new"), "new de"), FileMode.Open, FileAccess.Read, FileShare.None);
 
         var (code, output) = await Run(manifest);
 
         Assert.Equal(2, code);
-        Assert.Equal("old a", Read("a.txt"));
         Assert.Contains("a.txt 복원됨", output);
-        Assert.Equal("new b", Read("b.txt"));
+        Assert.Equal("old de", Read("de/a.txt"));
+        Assert.Equal("new fr", Read("fr/a.txt"));
+        Assert.Equal("root a", Read("a.txt"));
         Assert.True(AppRan());
     }
 
