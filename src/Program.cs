@@ -156,13 +156,16 @@ class Program
             Log($"[정보] 백업 디렉토리: {backupDir}");
 
             int successCount = 0;
-            var failedFiles = new List<(string fileName, string error, int index)>();
+            var failedFiles = new List<(string fileName, string error, string backupPath, string targetPath)>();
 
             // Each file is handled on its own. A failure is recorded and the loop continues, so a
             // partial update is possible and is handled after the loop.
             foreach (var file in manifest.Files)
             {
                 Log($"  - {file.FileName}...");
+                // Backups are keyed by the entry's place in the manifest as well, so two entries
+                // with the same FileName keep separate backups.
+                var backupPath = Path.Combine(backupDir, $"{manifest.Files.IndexOf(file)}_{file.FileName}");
 
                 try
                 {
@@ -175,9 +178,6 @@ class Program
                     // 백업: 기존 파일 백업
                     if (File.Exists(file.TargetPath))
                     {
-                        // Backups are keyed by the entry's place in the manifest as well, so two
-                        // entries with the same FileName keep separate backups.
-                        var backupPath = Path.Combine(backupDir, $"{manifest.Files.IndexOf(file)}_{file.FileName}");
                         Log($"    백업: {backupPath}");
                         File.Copy(file.TargetPath, backupPath, true);
                     }
@@ -203,7 +203,7 @@ class Program
                 {
                     var errorMsg = $"{ex.GetType().Name}: {ex.Message}";
                     Log($"    실패: {errorMsg}");
-                    failedFiles.Add((file.FileName, ex.Message, manifest.Files.IndexOf(file)));
+                    failedFiles.Add((file.FileName, ex.Message, backupPath, file.TargetPath));
                 }
             }
 
@@ -213,7 +213,7 @@ class Program
             if (failedFiles.Count > 0)
             {
                 Log($"[경고] {failedFiles.Count}개 파일 업데이트 실패:");
-                foreach (var (fileName, error, _) in failedFiles)
+                foreach (var (fileName, error, _, _) in failedFiles)
                 {
                     Log($"  - {fileName}: {error}");
                 }
@@ -223,10 +223,8 @@ class Program
                 Log("[복구] 백업에서 복원을 시도합니다...");
                 // Restores only files whose copy failed and whose backup exists, each to its own
                 // TargetPath. Files that never had a target get no restore.
-                foreach (var (fileName, _, index) in failedFiles)
+                foreach (var (fileName, _, backupPath, targetPath) in failedFiles)
                 {
-                    var backupPath = Path.Combine(backupDir, $"{index}_{fileName}");
-                    var targetPath = manifest.Files[index].TargetPath;
                     if (File.Exists(backupPath))
                     {
                         try
